@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace DarkEcho
 {
@@ -91,6 +92,27 @@ namespace DarkEcho
 
         private void Update()
         {
+            if (WasKeyPressed(testPulseKey))
+            {
+                EmitPulse();
+            }
+
+            if (WasKeyPressed(togglePersistentKey))
+            {
+                SetPersistentEcho(!persistentEcho);
+            }
+        }
+
+        /// <summary>
+        /// Maps a legacy KeyCode to an Input System Key by name, as PlayerMovement2D does, but counts
+        /// only the frame the key went down; KeyCode.None never counts as pressed.
+        /// </summary>
+        private static bool WasKeyPressed(KeyCode keyCode)
+        {
+            return keyCode != KeyCode.None
+                && Keyboard.current != null
+                && System.Enum.TryParse(keyCode.ToString(), true, out Key key)
+                && Keyboard.current[key].wasPressedThisFrame;
         }
 
         public void EmitPulse()

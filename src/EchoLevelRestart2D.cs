@@ -170,9 +170,7 @@ namespace DarkEcho
 
         private void RestoreStartState()
         {
-            // Moves the public _playerTransform, not the resolved playerTransform; the body and
-            // start pose come from the latter.
-            SetPosition(_playerTransform, _playerBody,
+            SetPosition(playerTransform, _playerBody,
                 _playerStartPosition, _playerStartRotation);
             playerActor.ResetState();
 
