@@ -70,7 +70,8 @@ namespace EchoExample
                 go.tag = "Player";
                 Actor(go, EchoActorKind.Player);
                 go.AddComponent<PlayerMovement2D>();
-                Engine.Set(go.AddComponent<EchoEmitter2D>(), ("wallMask", Walls), ("zoneMask", Zones), ("listenerMask", Listeners));
+                Engine.Set(go.AddComponent<EchoEmitter2D>(), ("wallMask", Walls), ("zoneMask", Zones), ("listenerMask", Listeners),
+                    ("togglePersistentKey", KeyCode.P));
                 go.AddComponent<EchoFootsteps2D>();
                 go.AddComponent<FootprintEmitter2D>();
                 Audio(go);
