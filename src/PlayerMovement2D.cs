@@ -115,14 +115,15 @@ namespace DarkEcho
         }
 
         /// <summary>
-        /// Maps a legacy KeyCode to an Input System Key by enum name, ignoring case. A KeyCode with
-        /// no same-named Key, or no keyboard present, counts as not pressed.
+        /// Maps a legacy KeyCode to an Input System Key by enum name, ignoring case. KeyCode.None (an
+        /// unbound key), a KeyCode with no same-named Key, or no keyboard present, counts as not pressed.
         /// </summary>
         private static bool IsKeyPressed(KeyCode keyCode)
         {
             bool pressed = false;
 
-            if (Keyboard.current != null &&
+            if (keyCode != KeyCode.None &&
+                Keyboard.current != null &&
                 System.Enum.TryParse(
                     keyCode.ToString(),
                     true,

@@ -20,7 +20,8 @@ namespace EchoTests
         public void PlayerMovesRightWhileDIsHeldAndStopsAtTheWall()
         {
             Level.Room();
-            GameObject player = Level.Player(Vector2.zero);
+            GameObject player = Level.Player(Vector2.zero, go => Engine.Set(go.GetComponent<PlayerMovement2D>(), ("quietWalkKey", KeyCode.None)));
+            player.GetComponent<PlayerMovement2D>().MoveUpKey = KeyCode.None;
             Run(1f, Key.D);
             Assert.Equal(4.5f, player.transform.position.x, 0.01f);
             Run(2f, Key.D);

@@ -37,7 +37,9 @@ namespace UnityEngine.InputSystem
 
         public static Keyboard current { get; internal set; } = new Keyboard();
 
-        public KeyControl this[Key key] => _keys.TryGetValue(key, out KeyControl control) ? control : _keys[key] = new KeyControl();
+        /// <summary>Key.None names no key, so, as in the Input System, it is out of range.</summary>
+        public KeyControl this[Key key] => key == Key.None ? throw new ArgumentOutOfRangeException(nameof(key))
+            : _keys.TryGetValue(key, out KeyControl control) ? control : _keys[key] = new KeyControl();
         public KeyControl wKey => this[Key.W];
         public KeyControl aKey => this[Key.A];
         public KeyControl sKey => this[Key.S];
@@ -47,7 +49,7 @@ namespace UnityEngine.InputSystem
         /// <summary>Host side: holds exactly these keys from the next frame on and releases the others.</summary>
         public void Hold(params Key[] keys)
         {
-            foreach (Key key in Enum.GetValues<Key>())
+            foreach (Key key in Enum.GetValues<Key>()[1..])
             {
                 this[key].Set(Array.IndexOf(keys, key) >= 0);
             }
