@@ -106,11 +106,10 @@ namespace DarkEcho
 
             // Without PlayerMovement2D only the right Shift key is read through the Input System;
             // any other quietKey value never counts as pressed.
-            bool pressed =
+            return
                 UnityEngine.InputSystem.Keyboard.current != null &&
                 quietKey == KeyCode.RightShift &&
                 UnityEngine.InputSystem.Keyboard.current.rightShiftKey.isPressed;
-            return pressed;
         }
 
         private Vector2 CurrentPosition =>
